@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Assimp;
 using TFlib;
@@ -62,8 +63,11 @@ namespace TFMC {
             }
 
             // The extension without its dot picks the Assimp export format, so "a.obj" exports as
-            // "obj"; a name with no extension fails at Substring.
-            this.context.ExportFile(scene, FileName, Path.GetExtension(FileName).Substring(1), PostProcessSteps.Triangulate);
+            // "obj", and one that is no format id picks the format writing it, so "a.dae" exports
+            // as "collada"; a name with no extension fails at Substring.
+            string extension = Path.GetExtension(FileName).Substring(1);
+            string format = this.context.GetSupportedExportFormats().OrderBy(f => f.FormatId != extension).First(f => f.FormatId == extension || f.FileExtension == extension).FormatId;
+            this.context.ExportFile(scene, FileName, format, PostProcessSteps.Triangulate);
         }
 
         public void Dispose() {

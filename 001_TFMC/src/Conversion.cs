@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Linq;
 using Assimp;
 using OpenTK;
 
@@ -29,6 +31,24 @@ namespace TFMC {
                                Matrix.A2, Matrix.B2, Matrix.C2, Matrix.D2,
                                Matrix.A3, Matrix.B3, Matrix.C3, Matrix.D3,
                                Matrix.A4, Matrix.B4, Matrix.C4, Matrix.D4);
+        }
+
+        /// <summary>
+        /// Writes a Lua table such as "{ 1, 2.5, -3, }", numbers in the invariant culture.
+        /// </summary>
+        public static string ToLuaTableString(this Vector3 Vector) {
+            return ToLuaTableString(new[] { Vector.X, Vector.Y, Vector.Z });
+        }
+
+        /// <summary>
+        /// The 16 values row by row, as the viewer's LuaUtils.ToMatrix4 reads them back.
+        /// </summary>
+        public static string ToLuaTableString(this Matrix4 Matrix) {
+            return ToLuaTableString(new[] { Matrix.Row0, Matrix.Row1, Matrix.Row2, Matrix.Row3 }.SelectMany(row => new[] { row.X, row.Y, row.Z, row.W }));
+        }
+
+        private static string ToLuaTableString(System.Collections.Generic.IEnumerable<float> Values) {
+            return "{ " + string.Concat(Values.Select(value => value.ToString("R", CultureInfo.InvariantCulture) + ", ")) + "}";
         }
 
         public static OpenTK.Quaternion ToOpenTKQuaternion(this Assimp.Quaternion Quat) {

@@ -14,13 +14,14 @@ namespace TFMC {
             else if (A == null && B != null) return B;
             else if (A != null && B == null) return A;
 
-            Mesh mesh = new Mesh(A.Position.Concat(B.Position), A.Normal.Concat(B.Normal), A.UV.Concat(B.UV), A.Tangent.Concat(B.Tangent),
+            Mesh mesh = new Mesh(A.Position.Concat(B.Position), A.Normal.Concat(B.Normal), Enumerable.Range(0, Math.Max(A.UV.Count, B.UV.Count)).Select(uv => (uv < A.UV.Count ? A.UV[uv] : new OpenTK.Vector2[0]).Concat(uv < B.UV.Count ? B.UV[uv] : new OpenTK.Vector2[0]).ToArray()), A.Tangent.Concat(B.Tangent),
                                  A.SubMeshes.Concat(B.SubMeshes.Select(subMesh => {
                 // B's indexes are offset by the length of A's lists, so with 10 positions in A,
-                // B's index 0 becomes 10.
+                // B's index 0 becomes 10; UV channels are joined one by one, each index offset by
+                // the length of A's list in the same channel.
                 subMesh.PositionIndexes = subMesh.PositionIndexes.Select(i => i + A.Position.Length).ToArray();
                 subMesh.NormalIndexes = subMesh.NormalIndexes.Select(i => i + A.Normal.Length).ToArray();
-                subMesh.UVIndexes = subMesh.UVIndexes.Select(uvChannel => uvChannel.Select(i => i + A.UV.Count).ToArray()).ToList();
+                subMesh.UVIndexes = subMesh.UVIndexes.Select((uvChannel, uv) => uvChannel.Select(i => i + (uv < A.UV.Count ? A.UV[uv].Length : 0)).ToArray()).ToList();
                 subMesh.TangentIndexes = subMesh.TangentIndexes.Select(i => i + A.Tangent.Length).ToArray();
                 return subMesh;
             })),

@@ -276,9 +276,8 @@ namespace TFMV
                             rot.Z = (float)(Math.Atan2(2 * (W * X + Y * Z), 1 - 2 * (X * X + Y * Y))) * (180 / (float)Math.PI)*-1;//pitch
                             rot.Y = (float)Math.Asin(2 * (W * Y - Z * X)) * (180 / (float)Math.PI)*-1; //yaw
                             rot.X = (float)Math.Atan2(2 * (W * Z + X * Y), 1 - 2 * (Y * Y + Z * Z)) * (180 / (float)Math.PI)*-1;//roll   
-                            // Translation components are swapped to Z, Y, X in the same way as the
-                            // rotation.
-                            transl = transf.ExtractTranslation().Zyx;
+                            // KeyFrame.ToMatrix4 takes the translation as it is, so it is not swapped.
+                            transl = transf.ExtractTranslation();
                         }
                         keyframes.AddFrame(new KeyFrame(time, rot, transl));
                     }

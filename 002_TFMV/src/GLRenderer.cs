@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.IO;
 using OpenTK;
 using OpenTK.Graphics.OpenGL;
-using TFGameExtensions;
 using Paloma;
 
 namespace TFMV
@@ -138,7 +137,7 @@ namespace TFMV
         protected override void OnResize(EventArgs e)
         {
             // Resize can fire before the context is created, and GL calls then would fail.
-            if (GraphicsContext.CurrentContext == null)
+            if (OpenTK.Graphics.GraphicsContext.CurrentContext == null)
                 return;
 
             GL.Viewport(0, 0, Width, Height);

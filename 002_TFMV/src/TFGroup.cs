@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TFGameExtensions;
 using OpenTK;
 using OpenTK.Graphics.OpenGL;
 

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using OpenTK;
 using OpenTK.Graphics.OpenGL;
-using TFGameExtensions;
 using Paloma;
 
 namespace TFMV

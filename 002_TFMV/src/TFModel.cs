@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using OpenTK;
 using OpenTK.Graphics.OpenGL;
-using TFGameExtensions;
 using Paloma;
 
 namespace TFMV
