@@ -264,9 +264,9 @@ namespace Assimp
             public AiString(string Text)
             {
                 byte[] bytes = Encoding.UTF8.GetBytes(Text ?? "");
-                Length = (uint)bytes.Length;
+                Length = (uint)Math.Min(bytes.Length, 1023);
                 Data = new byte[1024];
-                Array.Copy(bytes, Data, Math.Min(bytes.Length, 1023));
+                Array.Copy(bytes, Data, Length);
             }
 
             public override string ToString()
