@@ -16,7 +16,6 @@ namespace Assimp
     [Flags]
     public enum PostProcessSteps : uint
     {
-        None = 0,
         CalculateTangentSpace = 0x1,
         Triangulate = 0x8,
         GenerateNormals = 0x20,
@@ -27,10 +26,7 @@ namespace Assimp
 
     public enum PrimitiveType
     {
-        Point = 1,
-        Line = 2,
-        Triangle = 4,
-        Polygon = 8
+        Triangle = 4
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -111,7 +107,6 @@ namespace Assimp
 
     public class Node
     {
-        public string Name = "";
         public Matrix4x4 Transform = Matrix4x4.Identity;
         public List<Node> Children = new List<Node>();
         public List<int> MeshIndices = new List<int>();
@@ -397,7 +392,7 @@ namespace Assimp
         static Node ReadNode(IntPtr Pointer)
         {
             var native = Read<AiNode>(Pointer);
-            var node = new Node { Name = native.Name.ToString(), Transform = native.Transformation };
+            var node = new Node { Transform = native.Transformation };
             for (int i = 0; i < native.NumChildren; i++)
                 node.Children.Add(ReadNode(ReadPointer(native.Children, i)));
             for (int i = 0; i < native.NumMeshes; i++)
@@ -473,7 +468,7 @@ namespace Assimp
                 IntPtr pointer = Allocate(Marshal.SizeOf(typeof(AiNode)));
                 var native = new AiNode
                 {
-                    Name = new AiString(Node.Name),
+                    Name = new AiString(""),
                     Transformation = Node.Transform,
                     Parent = Parent,
                     NumChildren = (uint)Node.Children.Count,
