@@ -63,7 +63,8 @@ namespace Tests
 
         /// <summary>
         /// A KEYFRAME animation turning 90 degrees and rising 2 by 1000 ms, and a KEYFRAME_MATRIX
-        /// one moving 2.5 along X by then; both are back at rest at 2000 ms.
+        /// one turning 90 degrees about Z, then moving 2.5 along X by then; both are back at rest
+        /// at 2000 ms.
         /// </summary>
         public static Animation[] Animations()
         {
@@ -73,7 +74,7 @@ namespace Tests
             keyFrame.Frames.Add(new KeyFrameAnimationFrame { Time = 2000 });
             var matrix = new Animation { AnimationType = "KEYFRAME_MATRIX" };
             foreach (int time in new[] { 0, 1000, 2000 })
-                matrix.Frames.Add(new KeyFrameMatrixAnimationFrame { Time = time, Transformation = Matrix4.CreateTranslation(time == 1000 ? 2.5f : 0, 0, 0) });
+                matrix.Frames.Add(new KeyFrameMatrixAnimationFrame { Time = time, Transformation = time == 1000 ? Matrix4.CreateRotationZ(MathHelper.PiOver2) * Matrix4.CreateTranslation(2.5f, 0, 0) : Matrix4.Identity });
             return new[] { keyFrame, matrix };
         }
 

@@ -17,8 +17,8 @@ namespace Tests
     /// <summary>
     /// The viewer's jobs on a res tree written by the converter's exporter: a textured quad facing
     /// the camera with a KEYFRAME and a KEYFRAME_MATRIX animation, a group placing it twice apart,
-    /// off the middle of the view, and a model with two detail levels, given out of order, and a
-    /// child that does not exist.
+    /// off the middle of the view, and a model with two detail levels, given out of order, the
+    /// first visible from 0 by default, and a child that does not exist.
     /// </summary>
     public class ViewerTests : IDisposable
     {
@@ -44,7 +44,7 @@ namespace Tests
                 "{ type = \"MESH\", id = \"quad.msh\", transf = { " + Identity + "10, 0, 0, 1 } } } } end");
             File.WriteAllText(Path.Combine(Res, "models/model/x.mdl"), "function data() return { boundingInfo = { bbMin = { -15, -1, -5 }, bbMax = { 15, 1, 5 } }, lods = { " +
                 "{ visibleFrom = 500, visibleTo = 2000, children = { { type = \"MESH\", id = \"quad.msh\", transf = { " + Identity + "0, 0, 0, 1 } } } }, " +
-                "{ visibleFrom = 0, visibleTo = 500, children = { { type = \"GROUP\", id = \"pair.grp\", transf = { " + Identity + "0, 0, 0, 1 } }, " +
+                "{ visibleTo = 500, children = { { type = \"GROUP\", id = \"pair.grp\", transf = { " + Identity + "0, 0, 0, 1 } }, " +
                 "{ type = \"MESH\", id = \"missing.msh\", transf = { " + Identity + "0, 0, 0, 1 } } } } } } end");
         }
 
@@ -242,10 +242,13 @@ namespace Tests
             TFMesh mesh = Program.ContentManager.LoadMesh(File_("mesh/quad.msh"));
 
             // As ConverterTests.Animations: anim0 turns 90 degrees and rises 2 by 1000 ms, anim1
-            // moves 2.5 along X.
+            // turns 90 degrees about Z, then moves 2.5 along X.
             Matrix4 keyFrame = mesh.Animations["anim0"].GetTransform(500);
-            Matrix4 expected = Matrix4.CreateTranslation(0, 0, 1) * Matrix4.CreateRotationZ(-MathHelper.PiOver4);
+            Matrix4 expected = Matrix4.CreateRotationZ(-MathHelper.PiOver4) * Matrix4.CreateTranslation(0, 0, 1);
             Assert.True((keyFrame.Row0 - expected.Row0).Length + (keyFrame.Row3 - expected.Row3).Length < 1e-4, keyFrame.ToString());
+            Matrix4 matrixFrame = mesh.Animations["anim1"].GetTransform(1000);
+            expected = Matrix4.CreateRotationZ(MathHelper.PiOver2) * Matrix4.CreateTranslation(2.5f, 0, 0);
+            Assert.True((matrixFrame.Row0 - expected.Row0).Length + (matrixFrame.Row3 - expected.Row3).Length < 1e-4, matrixFrame.ToString());
             Assert.Equal(new Vector3(1.25f, 0, 0), mesh.Animations["anim1"].GetTransform(500).ExtractTranslation());
             Assert.Equal(Matrix4.Identity, mesh.Animations["anim1"].GetTransform(2000));
 

@@ -381,9 +381,12 @@ namespace TFMV
             string textureName = data.GetValue<string>("params.map_color_reflect.fileName");
             if (textureName == null)
                 textureName = data.GetValue<string>("params.map_color_alpha.fileName");
-            // This early return leaves the Lua state undisposed.
             if (textureName == null)
+            {
+                data.Dispose();
+                luaWrapper.Dispose();
                 return new TFMaterial(0);
+            }
 
             textureName = FindTexture(textureName);
 

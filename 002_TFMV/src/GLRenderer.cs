@@ -32,11 +32,11 @@ namespace TFMV
         public bool Lighting = true;
 
         /// <summary>
-        /// Asks for 32-bit colour, 8-bit depth, 8-bit stencil and 4 samples, which the Multisample
+        /// Asks for 32-bit colour, 24-bit depth, 8-bit stencil and 4 samples, which the Multisample
         /// enable in OnLoad relies on.
         /// </summary>
         public GLRenderer()
-            : base(new OpenTK.Graphics.GraphicsMode(new OpenTK.Graphics.ColorFormat(32), 8, 8, 4), 2, 0, OpenTK.Graphics.GraphicsContextFlags.ForwardCompatible)
+            : base(new OpenTK.Graphics.GraphicsMode(new OpenTK.Graphics.ColorFormat(32), 24, 8, 4), 2, 0, OpenTK.Graphics.GraphicsContextFlags.ForwardCompatible)
         {
 
         }
@@ -47,9 +47,9 @@ namespace TFMV
         }
 
         /// <summary>
-        /// Uploads an image as a mipmapped 2D texture and returns its handle, or -1 when the pixel
-        /// format is neither 24bpp RGB nor 32bpp ARGB. Leaves the new texture bound. Throws if the
-        /// file does not exist.
+        /// Uploads an image as a mipmapped 2D texture, left bound, and returns its handle; when the
+        /// pixel format is neither 24bpp RGB nor 32bpp ARGB the new texture is deleted and -1 is
+        /// returned. Throws if the file does not exist.
         /// </summary>
         public int LoadTexture(string FileName)
         {
@@ -61,9 +61,8 @@ namespace TFMV
             Result = GL.GenTexture();
             GL.BindTexture(TextureTarget.Texture2D, Result);
             Bitmap Image;
-            // The extension check is case-sensitive, so ".TGA" goes to Bitmap instead of the Targa
-            // loader.
-            if (FileName.EndsWith(".tga"))
+            // The extension check ignores case, so ".TGA" goes to the Targa loader too.
+            if (FileName.EndsWith(".tga", StringComparison.OrdinalIgnoreCase))
                 Image = TargaImage.LoadTargaImage(FileName);
             else
                 Image = new Bitmap(FileName);
@@ -81,8 +80,9 @@ namespace TFMV
                     GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgba, Image.Width, Image.Height, 0, OpenTK.Graphics.OpenGL.PixelFormat.Bgra, PixelType.UnsignedByte, ImageData.Scan0);
                     break;
                 default:
-                    // On an unsupported format the generated texture name is still allocated and
-                    // left bound, but the caller only gets -1.
+                    // On an unsupported format the generated texture name is deleted, as the
+                    // caller only gets -1.
+                    GL.DeleteTexture(Result);
                     Result = -1;
                     break;
             }
@@ -136,6 +136,7 @@ namespace TFMV
 
         protected override void OnResize(EventArgs e)
         {
+            base.OnResize(e);
             // Resize can fire before the context is created, and GL calls then would fail.
             if (OpenTK.Graphics.GraphicsContext.CurrentContext == null)
                 return;

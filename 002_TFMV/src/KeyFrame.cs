@@ -28,10 +28,10 @@ namespace TFMV
         /// </summary>
         public static Matrix4 ToMatrix4(KeyFrame Frame)
         {
-            return     Matrix4.CreateTranslation(Frame.Translation) *
-                      (Matrix4.CreateRotationX(Frame.Rotation.Z * (float)Math.PI/180*-1) *
+            return    (Matrix4.CreateRotationX(Frame.Rotation.Z * (float)Math.PI/180*-1) *
                        Matrix4.CreateRotationY(Frame.Rotation.Y * (float)Math.PI/180*-1) *
-                       Matrix4.CreateRotationZ(Frame.Rotation.X * (float)Math.PI/180*-1));
+                       Matrix4.CreateRotationZ(Frame.Rotation.X * (float)Math.PI/180*-1)) *
+                       Matrix4.CreateTranslation(Frame.Translation);
                       
         }
 

@@ -16,7 +16,7 @@ namespace TFMV
             if (Table == null)
                 return default(T);
             if (Key.Length == 1)
-                return (T)(Table[Key.First()] is long ? Convert.ChangeType(Table[Key.First()], typeof(T)) : Table[Key.First()]);
+                return Table[Key.First()] == null ? default(T) : (T)(Table[Key.First()] is long ? Convert.ChangeType(Table[Key.First()], typeof(T)) : Table[Key.First()]);
             else
                 return (Table[Key.First()] as LuaTable).GetValue<T>(Key.Skip(1).ToArray());
         }

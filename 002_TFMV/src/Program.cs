@@ -12,14 +12,14 @@ namespace TFMV
 		static Program()
 		{
 			// Dependency assemblies that cannot be found are loaded from an x64 or x86 subfolder
-			// chosen by the OS bitness, with paths relative to the working directory.
+			// chosen by the process bitness, with paths relative to the working directory.
 			System.AppDomain.CurrentDomain.AssemblyResolve +=
 				(sender, e) =>
 				{
 					string name = new AssemblyName(e.Name).Name;
 					string path;
 
-					if (Environment.Is64BitOperatingSystem)
+					if (Environment.Is64BitProcess)
 					{
 						path = System.IO.Path.Combine("x64", name + ".dll");
 						if (System.IO.File.Exists(path))
