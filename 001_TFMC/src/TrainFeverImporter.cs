@@ -108,12 +108,14 @@ namespace TFMC
             catch (ScriptRuntimeException ex)
             {
                 Console.WriteLine("{0}", ex.DecoratedMessage);
+                yield break;
             }
             catch (Exception ex)
             {
                 Console.WriteLine("{0}", ex.Message);
+                yield break;
             }
-            // The import always yields exactly one mesh, even when reading failed.
+            // The import yields exactly one mesh, or none when reading failed.
             yield return mesh;
         }
     }
