@@ -45,7 +45,7 @@ namespace Tests
             }
         }
 
-        string Path_(string Name)
+        string TestFile(string Name)
         {
             return Path.Combine(dir, Name);
         }
@@ -93,13 +93,13 @@ namespace Tests
         [Fact]
         public void ObjBecomesOneMshNextToItWithEachGroupsUVs()
         {
-            File.WriteAllText(Path_("two.obj"), TwoGroups);
+            File.WriteAllText(TestFile("two.obj"), TwoGroups);
 
             // A trailing -o names nothing, so the output goes beside the input.
-            string output = Run("-i", Path_("two.obj"), "-o");
+            string output = Run("-i", TestFile("two.obj"), "-o");
 
             Assert.Contains("[ASSIMP] Info", output);
-            TFlib.Mesh mesh = new TrainFeverImporter().Import(Path_("two.msh")).Single();
+            TFlib.Mesh mesh = new TrainFeverImporter().Import(TestFile("two.msh")).Single();
             Assert.Equal(2, mesh.SubMeshes.Count);
             Assert.Equal(new[] { new Vector2(0.25f, 0.25f), new Vector2(0.75f, 0.25f), new Vector2(0.75f, 0.75f) }, mesh.SubMeshes[1].UVIndexes[0].Select(i => mesh.UV[0][i]));
             // The importer turns the file's Y up into the game's Z up.
@@ -109,36 +109,36 @@ namespace Tests
         [Fact]
         public void MshBecomesObjAndDaeByTheOutputsExtension()
         {
-            new TrainFeverExporter().Export(Path_("quad.msh"), Quad(1));
+            new TrainFeverExporter().Export(TestFile("quad.msh"), Quad(1));
 
-            Run("-i", Path_("quad.msh"), "-o", Path_("quad.obj"));
-            Run("-i", Path_("quad.msh"), "-o", Path_("quad.dae"));
+            Run("-i", TestFile("quad.msh"), "-o", TestFile("quad.obj"));
+            Run("-i", TestFile("quad.msh"), "-o", TestFile("quad.dae"));
 
-            string obj = File.ReadAllText(Path_("quad.obj"));
+            string obj = File.ReadAllText(TestFile("quad.obj"));
             Assert.Contains("vt 1 1 0", obj);
             Assert.Equal(2, obj.Split('\n').Count(line => line.StartsWith("f ")));
-            Assert.Contains("<polylist count=\"2\"", File.ReadAllText(Path_("quad.dae")));
+            Assert.Contains("<polylist count=\"2\"", File.ReadAllText(TestFile("quad.dae")));
         }
 
         [Fact]
         public void MshBecomesTheSameMsh()
         {
-            new TrainFeverExporter().Export(Path_("a.msh"), Quad(1));
+            new TrainFeverExporter().Export(TestFile("a.msh"), Quad(1));
 
-            Run("-i", Path_("a.msh"), "-o", Path_("b.msh"));
+            Run("-i", TestFile("a.msh"), "-o", TestFile("b.msh"));
 
-            Assert.Equal(File.ReadAllBytes(Path_("a.msh.blob")), File.ReadAllBytes(Path_("b.msh.blob")));
+            Assert.Equal(File.ReadAllBytes(TestFile("a.msh.blob")), File.ReadAllBytes(TestFile("b.msh.blob")));
         }
 
         [Fact]
         public void SeveralInputsAreJoinedIntoOneMesh()
         {
-            File.WriteAllText(Path_("two.obj"), TwoGroups);
-            new TrainFeverExporter().Export(Path_("quad.msh"), Quad(1));
+            File.WriteAllText(TestFile("two.obj"), TwoGroups);
+            new TrainFeverExporter().Export(TestFile("quad.msh"), Quad(1));
 
-            Run("-i", Path_("two.obj"), Path_("quad.msh"), "-o", Path_("all.msh"));
+            Run("-i", TestFile("two.obj"), TestFile("quad.msh"), "-o", TestFile("all.msh"));
 
-            TFlib.Mesh mesh = new TrainFeverImporter().Import(Path_("all.msh")).Single();
+            TFlib.Mesh mesh = new TrainFeverImporter().Import(TestFile("all.msh")).Single();
             Assert.Equal(3, mesh.SubMeshes.Count);
             Assert.Equal(9 + 4, mesh.Position.Length);
         }
@@ -148,16 +148,16 @@ namespace Tests
         {
             TFlib.Mesh quad = Quad(1);
 
-            new TrainFeverExporter().Export(Path_("q.msh"), quad);
+            new TrainFeverExporter().Export(TestFile("q.msh"), quad);
 
-            string text = File.ReadAllText(Path_("q.msh"));
+            string text = File.ReadAllText(TestFile("q.msh"));
             Assert.Contains("position = { count = 24, offset = 0, }", text);
             Assert.Contains("uv0 = { count = 24, offset = 48, }", text);
             Assert.Contains("position = { count = 48, numComp = 3, offset = 72, }", text);
             Assert.Contains("uv0 = { count = 32, numComp = 2, offset = 168, }", text);
             Assert.DoesNotContain("tangent", text);
-            Assert.Equal(200, new FileInfo(Path_("q.msh.blob")).Length);
-            TFlib.Mesh read = new TrainFeverImporter().Import(Path_("q.msh")).Single();
+            Assert.Equal(200, new FileInfo(TestFile("q.msh.blob")).Length);
+            TFlib.Mesh read = new TrainFeverImporter().Import(TestFile("q.msh")).Single();
             Assert.Equal(quad.Position, read.Position);
             Assert.Equal(quad.UV[0], read.UV[0]);
             Assert.Equal(quad.SubMeshes[0].NormalIndexes, read.SubMeshes[0].NormalIndexes);

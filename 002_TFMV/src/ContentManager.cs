@@ -185,7 +185,7 @@ namespace TFMV
                 Logger.Warning("Mesh file {0} not found", FileName);
 
             //load blob
-            string meshFileName = FileName + ".blob";
+            string blobFileName = FileName + ".blob";
 
             //load mesh
             string fileContents = File.ReadAllText(FileName) + "\r\n" + "__result = data()";
@@ -213,7 +213,7 @@ namespace TFMV
             int[] indices, positionIndices, normalIndices, texCoordIndices;
             Vector3[] positions, normals;
             Vector2[] texCoords;
-            LoadMeshBlob(meshFileName,
+            LoadMeshBlob(blobFileName,
                         positionIndicesCount, normalIndicesCount, texCoordIndicesCount,
                         positionIndicesOffset, normalIndicesOffset, texCoordIndicesOffset,
                         positionCount, normalCount, texCoordCount,
@@ -238,7 +238,7 @@ namespace TFMV
             if (animations != null)
                 foreach (System.Collections.Generic.KeyValuePair<object, object> kvp in animations.GetKeyValuePairs())
                 {
-                    KeyFrameAnimation keyframes = new KeyFrameAnimation();
+                    KeyFrameAnimation animation = new KeyFrameAnimation();
                     string name = (string)kvp.Key;
 
                     LuaTable param = (kvp.Value as LuaTable).GetValue("params");
@@ -279,10 +279,10 @@ namespace TFMV
                             // KeyFrame.ToMatrix4 takes the translation as it is, so it is not swapped.
                             transl = transf.ExtractTranslation();
                         }
-                        keyframes.AddFrame(new KeyFrame(time, rot, transl));
+                        animation.AddFrame(new KeyFrame(time, rot, transl));
                     }
 
-                    result.Animations.Add(name, keyframes);
+                    result.Animations.Add(name, animation);
                 }
 
             //free lua resources
