@@ -14,8 +14,8 @@ namespace TFMC {
             else if (A == null && B != null) return B;
             else if (A != null && B == null) return A;
 
-            Mesh mesh = new Mesh(A.Position.Concat(B.Position), A.Normal.Concat(B.Normal), Enumerable.Range(0, Math.Max(A.UV.Count, B.UV.Count)).Select(uv => (uv < A.UV.Count ? A.UV[uv] : new OpenTK.Vector2[0]).Concat(uv < B.UV.Count ? B.UV[uv] : new OpenTK.Vector2[0]).ToArray()), A.Tangent.Concat(B.Tangent),
-                                 A.SubMeshes.Concat(B.SubMeshes.Select(subMesh => {
+            return new Mesh(A.Position.Concat(B.Position), A.Normal.Concat(B.Normal), Enumerable.Range(0, Math.Max(A.UV.Count, B.UV.Count)).Select(uv => (uv < A.UV.Count ? A.UV[uv] : new OpenTK.Vector2[0]).Concat(uv < B.UV.Count ? B.UV[uv] : new OpenTK.Vector2[0]).ToArray()), A.Tangent.Concat(B.Tangent),
+                            A.SubMeshes.Concat(B.SubMeshes.Select(subMesh => {
                 // B's indexes are offset by the length of A's lists, so with 10 positions in A,
                 // B's index 0 becomes 10; UV channels are joined one by one, each index offset by
                 // the length of A's list in the same channel.
@@ -25,9 +25,7 @@ namespace TFMC {
                 subMesh.TangentIndexes = subMesh.TangentIndexes.Select(i => i + A.Tangent.Length).ToArray();
                 return subMesh;
             })),
-                                 A.Animations.Concat(B.Animations));
-
-            return mesh;
+                            A.Animations.Concat(B.Animations));
         }
 
         public IEnumerable<Mesh> Optimize(IEnumerable<Mesh> Meshes) {

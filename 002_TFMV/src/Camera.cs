@@ -41,7 +41,7 @@ namespace TFMV
             }
         }
 
-        float zoom = (float)15;
+        float zoom = 15;
 
         public float Zoom
         {

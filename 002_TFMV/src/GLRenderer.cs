@@ -145,7 +145,7 @@ namespace TFMV
             GL.MatrixMode(MatrixMode.Projection);
             // 90° vertical field of view with near 0.1 and far 1000. At zero height the aspect
             // divides by zero.
-            Matrix4 Mtx = Matrix4.CreatePerspectiveFieldOfView(OpenTK.MathHelper.PiOver2, (float)Width / (float)Height, 0.1f, 1000f);
+            Matrix4 Mtx = Matrix4.CreatePerspectiveFieldOfView(OpenTK.MathHelper.PiOver2, (float)Width / Height, 0.1f, 1000f);
             GL.LoadMatrix(ref Mtx);
             GL.MatrixMode(MatrixMode.Modelview);
 

@@ -43,7 +43,7 @@ namespace TFMV
                 if (Frames[i].Time <= Time && Frames[i + 1].Time > Time)
                 {
                     int dt = Frames[i + 1].Time - Frames[i].Time;
-                    float factor = (float)(Time - Frames[i].Time) / (float)dt;
+                    float factor = (float)(Time - Frames[i].Time) / dt;
 
                     OpenTK.Vector3 transl = Frames[i].Translation + (factor * (Frames[i + 1].Translation - Frames[i].Translation));
                     OpenTK.Vector3 rot = Frames[i].Rotation + (factor * (Frames[i + 1].Rotation - Frames[i].Rotation));

@@ -55,10 +55,7 @@ namespace TFMV
             // The 16 values are read row by row into the matrix.
             for (int r = 0, i = 0; r < 4; r++)
                 for (int c = 0; c < 4; c++, i++)
-                {
-                    double d = GetValue<double>(Table, new object[] { i + 1 });
-                    result[r, c] = (float)d;
-                }
+                    result[r, c] = (float)GetValue<double>(Table, i + 1);
             return result;
         }
 

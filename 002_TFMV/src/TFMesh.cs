@@ -60,8 +60,7 @@ namespace TFMV
             // origin axes.
             if (CurrentAnimation != "" && Animations.ContainsKey(CurrentAnimation))
             {
-                var Animation = Animations[CurrentAnimation];
-                var Temp = Animation.GetTransform(AnimationTime);
+                var Temp = Animations[CurrentAnimation].GetTransform(AnimationTime);
                 GL.MultMatrix(ref Temp);
             }
             // Draws local axes in green, distinct from the yellow world axes drawn by the
