@@ -10,8 +10,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The converter's jobs run as users run it, the built TFMC.exe under Mono, then the rules they
-    /// rest on.
+    /// The converter run as users run it, the built TFMC.exe under Mono, then the rules its work
+    /// rests on.
     /// </summary>
     public class ConverterTests
     {

@@ -15,7 +15,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The viewer's jobs on a res tree written by the converter's exporter: a textured quad facing
+    /// The viewer at work on a res tree written by the converter's exporter: a textured quad facing
     /// the camera with a KEYFRAME and a KEYFRAME_MATRIX animation, a group placing it twice apart,
     /// off the middle of the view, and a model with two detail levels, given out of order, the
     /// first visible from 0 by default, and a child that does not exist.

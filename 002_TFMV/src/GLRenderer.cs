@@ -197,8 +197,8 @@ namespace TFMV
             if (zooming)
             {
                 int dY = e.Y - zoomStartY;
-                // 0.05 zoom units per pixel, so moving down 100 px adds 5 to Zoom. There is no
-                // clamp.
+                // 0.05 zoom units per pixel, so moving down 100 px adds 5 to Zoom, which the camera
+                // holds between 1 and 50.
                 Camera.Zoom = zoomStart + dY * 0.05f;
                 Invalidate();
             }
